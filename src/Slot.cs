@@ -1,0 +1,17 @@
+using BepInEx;
+using BepInEx.Configuration;
+using HarmonyLib;
+using UnityEngine;
+
+namespace SmelterLink
+{
+    /// <summary>
+    /// Identifies which of a smelter's three slot kinds is meant.
+    /// </summary>
+    internal enum Slot
+    {
+        Input = 0,
+        Fuel = 1,
+        Output = 2
+    }
+}

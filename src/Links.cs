@@ -2,10 +2,6 @@ using UnityEngine;
 
 namespace SmelterLink
 {
-    // The three storages a smelter can be asked to work between. A smelter has exactly one of each, so
-    // a missing slot simply means that resource is filled by hand rather than from anywhere else.
-    public enum Slot { Input, Fuel, Output }
-
     // A smelter talks to up to three pieces of storage: one for ore, one for fuel and one for its
     // output.
     //

@@ -60,7 +60,7 @@ namespace SmelterLink
             StopAllCoroutines();
             LinkMode.Shutdown();
             LinkLines.Shutdown();
-            if (_harmony != null) _harmony.UnpatchSelf();
+            if (_harmony != null) _harmony.UnpatchAll(_harmony.Id);
         }
 
         /// <summary>

@@ -1,3 +1,5 @@
+[assembly: System.Runtime.CompilerServices.IgnoresAccessChecksTo("assembly_valheim")]
+
 namespace System.Runtime.CompilerServices
 {
     // Lets this assembly access non-public members of the game assemblies it names.

@@ -1,0 +1,124 @@
+// Host helpers for the stand-in game, not part of its API: start a world with a few of the game's own
+// prefabs and the player at the origin, place a piece, load and unload it, and leave the world.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public static class World
+{
+    private static readonly Dictionary<int, Func<GameObject>> s_builders = new Dictionary<int, Func<GameObject>>();
+
+    public static void Start()
+    {
+        ZNet.instance = new ZNet();
+        ZDOMan.instance = new ZDOMan();
+        ZNetScene.instance = new ZNetScene();
+        ObjectDB.instance = new ObjectDB();
+        Chat.instance = new Chat();
+        MessageHud.instance = new MessageHud();
+        InventoryGui.s_visible = false;
+        TextInput.s_visible = false;
+        new GameObject("Menu").AddComponent<Menu>();
+
+        AddItem("Club", 1).m_damages.m_blunt = 12f;
+        foreach (string item in new[] { "Wood", "Resin", "SurtlingCore", "Coal", "CopperOre", "Copper" }) AddItem(item, 50);
+        AddPrefab("smelter", () => BuildSmelter().gameObject);
+        AddPrefab("chest", () => Piece("chest").AddComponent<Container>().gameObject);
+
+        Player.m_localPlayer = new GameObject("Player").AddComponent<Player>();
+    }
+
+    private static ItemDrop.ItemData.SharedData AddItem(string name, int maxStack)
+    {
+        GameObject prefab = new GameObject(name);
+        prefab.SetActive(false);
+        ItemDrop drop = prefab.AddComponent<ItemDrop>();
+        drop.m_itemData.m_dropPrefab = prefab;
+        drop.m_itemData.m_shared.m_name = name;
+        drop.m_itemData.m_shared.m_maxStackSize = maxStack;
+        ObjectDB.instance.m_items.Add(prefab);
+        return drop.m_itemData.m_shared;
+    }
+
+    public static ItemDrop Item(string name) { return ObjectDB.instance.GetItemPrefab(name).GetComponent<ItemDrop>(); }
+
+    // A builder makes an inactive copy of the piece; the first copy is the prefab.
+    public static void AddPrefab(string name, Func<GameObject> build)
+    {
+        GameObject prefab = build();
+        prefab.name = name;
+        ZNetScene.instance.m_namedPrefabs[name.GetStableHashCode()] = prefab;
+        s_builders[name.GetStableHashCode()] = build;
+    }
+
+    public static GameObject Piece(string name)
+    {
+        GameObject go = new GameObject(name);
+        go.SetActive(false);
+        go.AddComponent<ZNetView>();
+        return go;
+    }
+
+    public static Smelter BuildSmelter()
+    {
+        Smelter smelter = Piece("smelter").AddComponent<Smelter>();
+        smelter.m_addWoodSwitch = Child(smelter, "fuel");
+        smelter.m_emptyOreSwitch = Child(smelter, "empty");
+        smelter.m_fuelItem = Item("Coal");
+        smelter.m_conversion.Add(new Smelter.ItemConversion { m_from = Item("CopperOre"), m_to = Item("Copper") });
+        return smelter;
+    }
+
+    private static Switch Child(Smelter smelter, string name)
+    {
+        GameObject go = new GameObject(name);
+        go.transform.SetParent(smelter.transform);
+        return go.AddComponent<Switch>();
+    }
+
+    // A piece built by this player, loaded.
+    public static ZDO Place(string prefab, Vector3 position)
+    {
+        ZDO zdo = ZDOMan.instance.CreateNewZDO(position, prefab.GetStableHashCode());
+        zdo.SetOwner(ZDOMan.instance.m_sessionID);
+        Load(zdo);
+        return zdo;
+    }
+
+    public static GameObject Load(ZDO zdo)
+    {
+        GameObject go = s_builders[zdo.GetPrefab()]();
+        go.transform.position = zdo.GetPosition();
+        ZNetView view = go.GetComponent<ZNetView>();
+        view.m_zdo = zdo;
+        ZNetScene.instance.m_instances[zdo] = view;
+        go.SetActive(true);
+        return go;
+    }
+
+    public static void Unload(ZDO zdo)
+    {
+        if (!ZNetScene.instance.m_instances.TryGetValue(zdo, out ZNetView view)) return;
+        ZNetScene.instance.m_instances.Remove(zdo);
+        UnityEngine.Object.Destroy(view.gameObject);
+    }
+
+    public static GameObject Instance(ZDO zdo)
+    {
+        return ZNetScene.instance.m_instances.TryGetValue(zdo, out ZNetView view) ? view.gameObject : null;
+    }
+
+    // The game shuts its network down, then the scene goes.
+    public static void Stop()
+    {
+        ZNet.instance.Shutdown();
+        Frames.UnloadScene();
+        ZNet.instance = null;
+        ZDOMan.instance = null;
+        ZNetScene.instance = null;
+        ObjectDB.instance = null;
+        Chat.instance = null;
+        MessageHud.instance = null;
+        Player.m_localPlayer = null;
+    }
+}

@@ -1,0 +1,53 @@
+using System;
+using System.IO;
+using BepInEx.Configuration;
+using Jotunn.Managers;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SmelterLink.Tests
+{
+    // A world with the plug-in loaded through the loader stand-in, as example/ starts it; the log is
+    // kept for the test to read.
+    public class Session : IDisposable
+    {
+        public readonly StringWriter Log = new StringWriter();
+        public readonly Plugin Plugin;
+        private readonly TextWriter _console = Console.Out;
+        private readonly GameObject _loader = new GameObject("BepInEx_Manager");
+
+        public Session(bool prefabsReady = true)
+        {
+            Console.SetOut(Log);
+            World.Start();
+            UnityEngine.Object.DontDestroyOnLoad(_loader);
+            Plugin = _loader.AddComponent<Plugin>();
+            if (prefabsReady) { PrefabManager.RaiseVanillaPrefabsAvailable(); }
+        }
+
+        public Player Player { get { return Player.m_localPlayer; } }
+
+        public ConfigEntryBase Setting(string section, string key) { return Plugin.Config[section, key]; }
+
+        public void Run(float seconds)
+        {
+            for (float t = seconds; t > 0f; t -= 0.1f) { Frames.Run(0.1f); }
+        }
+
+        public void Press(KeyCode key, GameObject lookAt)
+        {
+            Player.m_hovering = lookAt;
+            Input.Press(key);
+            Frames.Run(0.1f);
+        }
+
+        public void Dispose()
+        {
+            if (ZNet.instance != null) { World.Stop(); }
+            UnityEngine.Object.Destroy(_loader);
+            Console.SetOut(_console);
+        }
+    }
+}

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using BepInEx.Configuration;
 using Jotunn.Managers;
 using UnityEngine;
@@ -30,6 +31,15 @@ namespace SmelterLink.Tests
         public Player Player { get { return Player.m_localPlayer; } }
 
         public ConfigEntryBase Setting(string section, string key) { return Plugin.Config[section, key]; }
+
+        public GameObject Place(string prefab, float x, float z)
+        {
+            return World.Instance(World.Place(prefab, new Vector3(x, 0f, z)));
+        }
+
+        public static ZDO Zdo(GameObject piece) { return piece.GetComponent<ZNetView>().GetZDO(); }
+
+        public static string Panel() { return string.Join("\n", GUILayout.s_labels.Select(l => l.Key)); }
 
         public void Run(float seconds)
         {

@@ -41,6 +41,32 @@ namespace SmelterLink.Tests
 
         public static string Panel() { return string.Join("\n", GUILayout.s_labels.Select(l => l.Key)); }
 
+        // Marks the chest under the slot as the player does: G at the smelter, the slot key, G at
+        // the chest, then Esc.
+        public void Link(GameObject smelter, KeyCode slot, GameObject chest)
+        {
+            Press(KeyCode.G, smelter);
+            Press(slot, smelter);
+            Press(KeyCode.G, chest);
+            Press(KeyCode.Escape, null);
+        }
+
+        public static void Put(GameObject chest, string item, int amount)
+        {
+            Container container = chest.GetComponent<Container>();
+            container.GetInventory().AddItem(item, amount, 1, 0, 0L, "", new Vector2i(-1, -1), false, false, false);
+            container.Save();
+        }
+
+        // The stacks as stored on the chest's ZDO, so what is read is what was saved.
+        public static int[] Stacks(ZDO chest, string item)
+        {
+            Inventory inventory = new Inventory("", null, 5, 2);
+            byte[] data = chest.GetByteArray(ZDOVars.s_items, null);
+            if (data != null) { inventory.Load(new ZPackage(data)); }
+            return inventory.GetAllItems().Where(i => i.m_dropPrefab.name == item).Select(i => i.m_stack).ToArray();
+        }
+
         public void Run(float seconds)
         {
             for (float t = seconds; t > 0f; t -= 0.1f) { Frames.Run(0.1f); }

@@ -133,8 +133,8 @@ public class ZNet
     // The host's part always starts the world it plays in.
     public bool IsServer() { return true; }
 
-    // World time follows the engine clock.
-    public DateTime GetTime() { return new DateTime((long)(Time.time * TimeSpan.TicksPerSecond)); }
+    // World time follows the engine clock from a fixed start.
+    public DateTime GetTime() { return new DateTime(2000, 1, 1).AddSeconds(Time.time); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Shutdown() { }

@@ -32,6 +32,7 @@ public static class World
     {
         GameObject prefab = new GameObject(name);
         prefab.SetActive(false);
+        UnityEngine.Object.DontDestroyOnLoad(prefab);
         ItemDrop drop = prefab.AddComponent<ItemDrop>();
         drop.m_itemData.m_dropPrefab = prefab;
         drop.m_itemData.m_shared.m_name = name;
@@ -42,11 +43,13 @@ public static class World
 
     public static ItemDrop Item(string name) { return ObjectDB.instance.GetItemPrefab(name).GetComponent<ItemDrop>(); }
 
-    // A builder makes an inactive copy of the piece; the first copy is the prefab.
+    // A builder makes an inactive copy of the piece; the first copy is the prefab, which, like the
+    // game's assets, outlasts the world.
     public static void AddPrefab(string name, Func<GameObject> build)
     {
         GameObject prefab = build();
         prefab.name = name;
+        UnityEngine.Object.DontDestroyOnLoad(prefab);
         ZNetScene.instance.m_namedPrefabs[name.GetStableHashCode()] = prefab;
         s_builders[name.GetStableHashCode()] = build;
     }

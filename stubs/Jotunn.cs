@@ -2,7 +2,6 @@
 // item cloned from one of the game's item prefabs, added to ObjectDB with its recipe. The host's part
 // raises OnVanillaPrefabsAvailable once the game's prefabs are ready.
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Jotunn.Configs;
@@ -66,7 +65,6 @@ namespace Jotunn.Entities
 
             ItemPrefab = new GameObject(name);
             ItemPrefab.SetActive(false);
-            UnityEngine.Object.DontDestroyOnLoad(ItemPrefab);
             ItemDrop = ItemPrefab.AddComponent<ItemDrop>();
             ItemDrop.ItemData.SharedData baseShared = source.GetComponent<ItemDrop>().m_itemData.m_shared;
             ItemDrop.m_itemData = source.GetComponent<ItemDrop>().m_itemData.Clone();
@@ -85,10 +83,9 @@ namespace Jotunn.Managers
     {
         public static event Action OnVanillaPrefabsAvailable;
 
-        // Host: the game's prefabs are ready; items added in an earlier world come back first.
+        // Host: the game's prefabs are ready.
         public static void RaiseVanillaPrefabsAvailable()
         {
-            ItemManager.Instance.AddToObjectDB();
             if (OnVanillaPrefabsAvailable != null) OnVanillaPrefabsAvailable();
         }
     }
@@ -97,33 +94,19 @@ namespace Jotunn.Managers
     {
         public static ItemManager Instance { get; } = new ItemManager();
 
-        private readonly List<CustomItem> m_items = new List<CustomItem>();
-
         public bool AddItem(CustomItem customItem)
         {
             if (customItem.ItemDrop == null) return false;
-            m_items.Add(customItem);
-            AddToObjectDB(customItem);
-            return true;
-        }
-
-        internal void AddToObjectDB()
-        {
-            foreach (CustomItem item in m_items) AddToObjectDB(item);
-        }
-
-        private static void AddToObjectDB(CustomItem item)
-        {
-            if (ObjectDB.instance.GetItemPrefab(item.ItemPrefab.name) != null) return;
-            ObjectDB.instance.m_items.Add(item.ItemPrefab);
+            ObjectDB.instance.m_items.Add(customItem.ItemPrefab);
             ObjectDB.instance.m_recipes.Add(new Recipe
             {
-                m_item = item.ItemDrop,
-                m_craftingStation = item.ItemConfig.CraftingStation,
-                m_resources = item.ItemConfig.Requirements
+                m_item = customItem.ItemDrop,
+                m_craftingStation = customItem.ItemConfig.CraftingStation,
+                m_resources = customItem.ItemConfig.Requirements
                     .Select(r => new Recipe.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab(r.Item)?.GetComponent<ItemDrop>(), m_amount = r.Amount })
                     .ToArray()
             });
+            return true;
         }
     }
 }

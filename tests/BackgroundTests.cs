@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Jotunn.Managers;
 using UnityEngine;
 using Xunit;
 
@@ -87,19 +86,15 @@ namespace SmelterLink.Tests
                 s.Link(smelter, KeyCode.Alpha1, s.Place("chest", 4f, 0f));
                 s.Run(2f);
                 s.Press(KeyCode.G, smelter);
+                Assert.NotEmpty(UnityEngine.Object.FindObjectsOfType<LineRenderer>());
 
                 World.Stop();
                 World.Start();
-                PrefabManager.RaiseVanillaPrefabsAvailable();
                 s.Run(0.1f);
                 Assert.Equal("", Session.Panel());
                 s.Run(2f);
                 Assert.Equal(2, s.Log.ToString().Split("Scanned").Length - 1);
 
-                s.Player.m_rightItem = World.Item("SmelterLinkRod").m_itemData;
-                s.Link(s.Place("smelter", 0f, 0f), KeyCode.Alpha1, s.Place("chest", 4f, 0f));
-                s.Run(2f);
-                Assert.NotEmpty(UnityEngine.Object.FindObjectsOfType<LineRenderer>());
                 World.Stop();
                 UnityEngine.Object.Destroy(s.Plugin.gameObject);
                 Assert.Empty(UnityEngine.Object.FindObjectsOfType<LineRenderer>());

@@ -107,8 +107,6 @@ public class ZDOMan
     }
 
     public ZDO GetZDO(ZDOID id) { return m_objectsByID.TryGetValue(id, out ZDO zdo) ? zdo : null; }
-
-    public void DestroyZDO(ZDO zdo) { m_objectsByID.Remove(zdo.m_uid); }
 }
 
 // Keys by the names they stand for, so ZDOVars.s_item0 and "item0" address one value.

@@ -66,11 +66,9 @@ namespace SmelterLink.Example
                     for (float t = Number(a[1]); t > 0f; t -= FrameSeconds) { Frames.Run(FrameSeconds); }
                     return null;
                 case "put/4":
-                    Container chest = Loaded(a[1]) == null ? null : Loaded(a[1]).GetComponent<Container>();
+                    Container chest = Loaded<Container>(a[1]);
                     if (chest == null) { return "no loaded chest " + a[1]; }
-                    if (chest.GetInventory().AddItem(a[2], (int)Number(a[3]), 1, 0, 0L, "", new Vector2i(-1, -1), false, false, false) == null) { return "it does not fit"; }
-                    chest.Save();
-                    return null;
+                    return World.Store(chest, a[2], (int)Number(a[3])) ? null : "it does not fit";
                 case "unload/2":
                 case "load/2":
                     if (!_pieces.ContainsKey(a[1])) { return "no piece " + a[1]; }
@@ -78,7 +76,7 @@ namespace SmelterLink.Example
                     else if (Loaded(a[1]) == null) { World.Load(_pieces[a[1]]); }
                     return null;
                 case "spawn/4":
-                    Smelter spawner = Loaded(a[1]) == null ? null : Loaded(a[1]).GetComponent<Smelter>();
+                    Smelter spawner = Loaded<Smelter>(a[1]);
                     if (spawner == null) { return "no loaded smelter " + a[1]; }
                     spawner.Spawn(a[2], (int)Number(a[3]));
                     return null;
@@ -109,6 +107,12 @@ namespace SmelterLink.Example
             return _pieces.TryGetValue(name, out zdo) ? World.Instance(zdo) : null;
         }
 
+        private static T Loaded<T>(string name) where T : Component
+        {
+            GameObject go = Loaded(name);
+            return go == null ? null : go.GetComponent<T>();
+        }
+
         private static void Show(Player player)
         {
             GameObject hover = player.GetHoverObject();
@@ -133,10 +137,7 @@ namespace SmelterLink.Example
             // Read from the stored bytes, so an unloaded chest shows too.
             foreach (KeyValuePair<string, ZDO> piece in _pieces.Where(p => p.Value.GetPrefab() == "chest".GetStableHashCode()))
             {
-                Inventory inventory = new Inventory("", null, 5, 2);
-                byte[] data = piece.Value.GetByteArray(ZDOVars.s_items, null);
-                if (data != null) { inventory.Load(new ZPackage(data)); }
-                string items = string.Join(", ", inventory.GetAllItems().Select(i => i.m_dropPrefab.name + " x" + i.m_stack));
+                string items = string.Join(", ", World.Stored(piece.Value).GetAllItems().Select(i => i.m_dropPrefab.name + " x" + i.m_stack));
                 Console.WriteLine("  chest " + piece.Key + ": " + (items.Length == 0 ? "empty" : items));
             }
             foreach (ItemDrop drop in UnityEngine.Object.FindObjectsOfType<ItemDrop>())

@@ -143,7 +143,7 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        private static readonly Dictionary<string, MethodInfo> s_messages = new Dictionary<string, MethodInfo>();
+        private static readonly Dictionary<(Type, string), MethodInfo> s_messages = new Dictionary<(Type, string), MethodInfo>();
         internal static readonly List<Coroutine> s_coroutines = new List<Coroutine>();
         internal bool m_awoken;
 
@@ -157,7 +157,7 @@ namespace UnityEngine
         // Calls the engine message (Awake, Update, OnGUI, OnDestroy) when the class declares it.
         internal void Send(string message)
         {
-            string key = GetType().FullName + "." + message;
+            (Type, string) key = (GetType(), message);
             MethodInfo method;
             if (!s_messages.TryGetValue(key, out method))
             {

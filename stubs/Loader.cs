@@ -72,15 +72,16 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
+            string name = section + "." + key;
             ConfigEntry<T> entry = new ConfigEntry<T>(configDescription.AcceptableValues);
             entry.Value = defaultValue;
-            if (m_read.TryGetValue(section + "." + key, out string text))
+            if (m_read.TryGetValue(name, out string text))
             {
                 // A value that cannot be read keeps the default, as the loader does.
                 try { entry.BoxedValue = typeof(T) == typeof(KeyboardShortcut) ? new KeyboardShortcut((KeyCode)Enum.Parse(typeof(KeyCode), text, true)) : Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture); }
-                catch (Exception e) when (e is FormatException || e is ArgumentException) { Console.WriteLine("[Warning:BepInEx] " + section + "." + key + ": cannot read '" + text + "'"); }
+                catch (Exception e) when (e is FormatException || e is ArgumentException) { Console.WriteLine("[Warning:BepInEx] " + name + ": cannot read '" + text + "'"); }
             }
-            m_entries[section + "." + key] = entry;
+            m_entries[name] = entry;
             return entry;
         }
     }

@@ -106,6 +106,24 @@ public static class World
         UnityEngine.Object.Destroy(view.gameObject);
     }
 
+    // The player stores items in a loaded chest; false when they do not all fit.
+    public static bool Store(Container chest, string item, int amount)
+    {
+        if (chest.GetInventory().AddItem(item, amount, 1, 0, 0L, "", new Vector2i(-1, -1), false, false, false) == null) return false;
+        chest.Save();
+        return true;
+    }
+
+    // A chest's items as stored on its ZDO, whether or not it is loaded.
+    public static Inventory Stored(ZDO chest)
+    {
+        Container prefab = ZNetScene.instance.GetPrefab(chest.GetPrefab()).GetComponent<Container>();
+        Inventory inventory = new Inventory(prefab.m_name, prefab.m_bkg, prefab.m_width, prefab.m_height);
+        byte[] data = chest.GetByteArray(ZDOVars.s_items, null);
+        if (data != null) inventory.Load(new ZPackage(data));
+        return inventory;
+    }
+
     public static GameObject Instance(ZDO zdo)
     {
         return ZNetScene.instance.m_instances.TryGetValue(zdo, out ZNetView view) ? view.gameObject : null;

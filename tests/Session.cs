@@ -53,18 +53,13 @@ namespace SmelterLink.Tests
 
         public static void Put(GameObject chest, string item, int amount)
         {
-            Container container = chest.GetComponent<Container>();
-            container.GetInventory().AddItem(item, amount, 1, 0, 0L, "", new Vector2i(-1, -1), false, false, false);
-            container.Save();
+            World.Store(chest.GetComponent<Container>(), item, amount);
         }
 
         // The stacks as stored on the chest's ZDO, so what is read is what was saved.
         public static int[] Stacks(ZDO chest, string item)
         {
-            Inventory inventory = new Inventory("", null, 5, 2);
-            byte[] data = chest.GetByteArray(ZDOVars.s_items, null);
-            if (data != null) { inventory.Load(new ZPackage(data)); }
-            return inventory.GetAllItems().Where(i => i.m_dropPrefab.name == item).Select(i => i.m_stack).ToArray();
+            return World.Stored(chest).GetAllItems().Where(i => i.m_dropPrefab.name == item).Select(i => i.m_stack).ToArray();
         }
 
         public void Run(float seconds)

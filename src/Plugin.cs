@@ -109,7 +109,7 @@ namespace SmelterLink
 
         private static bool InWorld()
         {
-            return ZNet.instance != null && ZDOMan.instance != null && ZNetScene.instance != null && ObjectDB.instance != null && Player.m_localPlayer != null;
+            return ZNet.instance != null && ZDOMan.instance != null && ZNetScene.instance != null && ObjectDB.instance != null && (Player.m_localPlayer != null || ZNet.instance.IsDedicated());
         }
 
         private static void Tick()

@@ -127,9 +127,12 @@ public static class ZDOVars
 public class ZNet
 {
     public static ZNet instance;
+    internal bool m_dedicated;
 
     // The host's part always starts the world it plays in.
     public bool IsServer() { return true; }
+
+    public bool IsDedicated() { return m_dedicated; }
 
     // World time follows the engine clock from a fixed start.
     public DateTime GetTime() { return new DateTime(2000, 1, 1).AddSeconds(Time.time); }

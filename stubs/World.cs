@@ -8,9 +8,10 @@ public static class World
 {
     private static readonly Dictionary<int, Func<GameObject>> s_builders = new Dictionary<int, Func<GameObject>>();
 
-    public static void Start()
+    // A dedicated server has no player of its own.
+    public static void Start(bool dedicated = false)
     {
-        ZNet.instance = new ZNet();
+        ZNet.instance = new ZNet { m_dedicated = dedicated };
         ZDOMan.instance = new ZDOMan();
         ZNetScene.instance = new ZNetScene();
         ObjectDB.instance = new ObjectDB();
@@ -25,7 +26,7 @@ public static class World
         AddPrefab("smelter", () => BuildSmelter().gameObject);
         AddPrefab("chest", () => Piece("chest").AddComponent<Container>().gameObject);
 
-        Player.m_localPlayer = new GameObject("Player").AddComponent<Player>();
+        if (!dedicated) Player.m_localPlayer = new GameObject("Player").AddComponent<Player>();
     }
 
     private static ItemDrop.ItemData.SharedData AddItem(string name, int maxStack)

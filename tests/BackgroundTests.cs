@@ -78,6 +78,24 @@ namespace SmelterLink.Tests
         }
 
         [Fact]
+        public void DedicatedServerFeedsLinkedSmelters()
+        {
+            using (Session s = new Session(dedicated: true))
+            {
+                ZDO smelter = Session.Zdo(s.Place("smelter", 0f, 0f));
+                GameObject ore = s.Place("chest", 4f, 0f);
+                Session.Zdo(ore).Set("slink_cid", 7L);
+                smelter.Set("slink_in_cid", 7L);
+                Session.Put(ore, "CopperOre", 5);
+                World.Unload(smelter);
+
+                s.Run(2f);
+                Assert.Equal(5, smelter.GetInt(ZDOVars.s_queued, 0));
+                Assert.Empty(Session.Stacks(Session.Zdo(ore), "CopperOre"));
+            }
+        }
+
+        [Fact]
         public void LeavingTheWorldResetsAndUnloadingThePlugInStopsIt()
         {
             using (Session s = new Session())

@@ -19,10 +19,10 @@ namespace SmelterLink.Tests
         private readonly TextWriter _console = Console.Out;
         private readonly GameObject _loader = new GameObject("BepInEx_Manager");
 
-        public Session(bool prefabsReady = true)
+        public Session(bool prefabsReady = true, bool dedicated = false)
         {
             Console.SetOut(Log);
-            World.Start();
+            World.Start(dedicated);
             UnityEngine.Object.DontDestroyOnLoad(_loader);
             Plugin = _loader.AddComponent<Plugin>();
             if (prefabsReady) { PrefabManager.RaiseVanillaPrefabsAvailable(); }

@@ -39,7 +39,7 @@ namespace SmelterLink
             if (_byCid.TryGetValue(cid, out id))
             {
                 ZDO zdo = ZDOMan.instance.GetZDO(id);
-                if (zdo != null && zdo.IsValid() && zdo.GetLong("slink_cid", 0) == cid) { return zdo; }
+                if (zdo != null && zdo.IsValid() && zdo.GetLong(Links.ChestId, 0) == cid) { return zdo; }
                 _byCid.Remove(cid);
             }
             Rescan();
@@ -60,7 +60,7 @@ namespace SmelterLink
             {
                 ZDO zdo = pair.Value;
                 if (zdo == null || zdo.IsValid() == false) { continue; }
-                long cid = zdo.GetLong("slink_cid", 0);
+                long cid = zdo.GetLong(Links.ChestId, 0);
                 if (cid != 0) { _byCid[cid] = pair.Key; }
             }
         }

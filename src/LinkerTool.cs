@@ -115,7 +115,7 @@ namespace SmelterLink
             Container container = hovered.GetComponentInParent<Container>();
             if (container == null) { return 0; }
             ZDO zdo = Links.ZdoOf(container);
-            return zdo == null ? 0 : zdo.GetLong("slink_cid", 0);
+            return zdo == null ? 0 : zdo.GetLong(Links.ChestId, 0);
         }
 
         /// <summary>

@@ -175,10 +175,10 @@ namespace SmelterLink
             if (accumulated > max) accumulated = max;
 
             // The environment as last cached on the smelter.
-            bool haveRoof = zdo.GetBool("slink_roof", true);
-            bool blockedSmoke = zdo.GetBool("slink_smoke", false);
+            bool haveRoof = zdo.GetBool(Links.HaveRoof, true);
+            bool blockedSmoke = zdo.GetBool(Links.BlockedSmoke, false);
             // Unity's object-to-bool conversion treats a destroyed windmill as absent.
-            float windPower = prefab.m_windmill ? zdo.GetFloat("slink_wind", 1f) : 1f;
+            float windPower = prefab.m_windmill ? zdo.GetFloat(Links.WindPower, 1f) : 1f;
 
             int produced = 0;
 

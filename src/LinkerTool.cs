@@ -150,7 +150,7 @@ namespace SmelterLink
 
         private static string Part(int count, Slot slot)
         {
-            return "<color=#" + UnityEngine.ColorUtility.ToHtmlStringRGB(Links.Tint(slot)) + ">"
+            return "<color=#" + ColorUtility.ToHtmlStringRGB(Links.Tint(slot)) + ">"
                    + count + " " + Links.Label(slot) + "</color>";
         }
 

@@ -1,8 +1,3 @@
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
-using UnityEngine;
-
 namespace SmelterLink
 {
     /// <summary>

@@ -86,16 +86,16 @@ namespace SmelterLink
                 if ((from - origin).sqrMagnitude > rangeSq) { continue; }
 
                 // Three slots, drawn per smelter: input, fuel and output, each in its own tint.
-                for (int slot = 0; slot < 3; slot++)
+                for (int index = 0; index < 3; index++)
                 {
-                    Slot s = (Slot)slot;
-                    ZDO target = Links.Resolve(zdo, s);
+                    Slot slot = (Slot)index;
+                    ZDO target = Links.Resolve(zdo, slot);
                     if (target == null) { continue; }
-                    Color colour = Links.Tint(s);
+                    Color colour = Links.Tint(slot);
                     // With a chest in focus, links to other chests are thinned and nearly
                     // transparent so its own links stand out; with none in focus every link is
                     // drawn fully.
-                    bool offFocus = focused != 0 && Links.GetCid(zdo, s) != focused;
+                    bool offFocus = focused != 0 && Links.GetCid(zdo, slot) != focused;
                     colour.a = offFocus ? 0.12f : 0.85f;
                     LinkLines.Add(from, target.GetPosition() + Vector3.up * 0.5f, colour, offFocus ? 0.05f : 0.1f);
                 }

@@ -61,15 +61,15 @@ namespace SmelterLink
             // cannot take the batch.
             if (nview == null || !nview.IsValid()) return true;
 
-            ZDO zdo = Links.Resolve(nview.GetZDO(), Slot.Output);
-            if (zdo == null) return true;
+            ZDO chest = Links.Resolve(nview.GetZDO(), Slot.Output);
+            if (chest == null) return true;
 
             Smelter.ItemConversion conversion = SmelterOps.ConversionFor(__instance, ore);
             if (conversion == null || conversion.m_to == null) return true;
 
             // A full or missing output chest falls back to the normal drop, so products are never
             // lost.
-            if (!ContainerIO.Put(zdo, conversion.m_to.gameObject.name, stack)) return true;
+            if (!ContainerIO.Put(chest, conversion.m_to.gameObject.name, stack)) return true;
 
             // Same effects the stock spawn plays.
             __instance.m_produceEffects.Create(__instance.transform.position, __instance.transform.rotation);

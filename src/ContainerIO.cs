@@ -76,9 +76,8 @@ namespace SmelterLink
                 // under them, while adding into a chest this client owns still goes through the
                 // game's own inventory.
                 if (live.IsInUse() && (forPut == false || zdo.IsOwner() == false)) { return false; }
-                Inventory inv = live.GetInventory();
-                if (inv == null) { return false; }
-                inventory = inv;
+                inventory = live.GetInventory();
+                if (inventory == null) { return false; }
                 // Saving through the live container writes the ZDO itself, so the cached copy is
                 // discarded rather than updated.
                 commit = delegate
